@@ -21,7 +21,8 @@ namespace vStripsComms
     {
         Red = 0,
         Blue = 1,
-        Green = 2
+        Green = 2,
+        Amber = 3
     }
 
 

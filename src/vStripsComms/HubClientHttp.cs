@@ -9,9 +9,10 @@ using System.Threading.Tasks;
 
 namespace vStripsComms
 {
-    class HubClient
+    class HubClientHttp
     {
-        private static string host = @"http://hub.example:22224";
+        // The environment variable HUB_URL points the client at another hub.
+        private string host = (Environment.GetEnvironmentVariable("HUB_URL") ?? @"http://hub.example:22224").TrimEnd('/');
         
         
         private delegate Task<bool> ActionMethod();
@@ -35,10 +36,17 @@ namespace vStripsComms
         private byte[] clientKey = new byte[16]; // send
         private byte[] serverKey = new byte[16]; // expect
 
-        public HubClient(string id, string serverNum)
+        private vStripsCommsHttp vStripsComms;
+
+        public List<string> ControlFlags { get; } = new List<string>();
+        public string AllControlFlags { get; private set; }
+        public List<string> TraceFilenames { get; private set; } = new List<string>();
+
+        public HubClientHttp(string id, string serverNum, vStripsCommsHttp comms)
         {
             uid = id;
             serverId = serverNum;
+            vStripsComms = comms;
             pollTimer.Elapsed -= PollTimer_Elapsed;
             pollTimer.Elapsed += PollTimer_Elapsed;
         }
@@ -344,12 +352,12 @@ namespace vStripsComms
             }
         }
 
-        public async Task<bool> AddUserFlag(string userId, string flag)
+        public async Task<bool> AddUserFlag(IEnumerable<string> userIds, string flag)
         {
             try
             {
-                var url = string.Format("ADMIN/USER/FLAG/ADD?SID={0}&USER={1}&FLAG={2}",
-                                        sid, userId, flag);
+                var url = string.Format("ADMIN/USER/FLAG/ADD?SID={0}&USERS={1}&FLAG={2}",
+                                        sid, string.Join(",", userIds), flag);
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -383,12 +391,12 @@ namespace vStripsComms
             }
         }
 
-        public async Task<bool> RemoveUserFlag(string userId, string flag)
+        public async Task<bool> RemoveUserFlag(IEnumerable<string> userIds, string flag)
         {
             try
             {
-                var url = string.Format("ADMIN/USER/FLAG/REMOVE?SID={0}&USER={1}&FLAG={2}",
-                                        sid, userId, flag);
+                var url = string.Format("ADMIN/USER/FLAG/REMOVE?SID={0}&USERS={1}&FLAG={2}",
+                                        sid, string.Join(",", userIds), flag);
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -1188,6 +1196,153 @@ namespace vStripsComms
             }
         }
         
+        /// <summary>
+        /// Posts the request and checks the server key. Returns the payload after the key, or null
+        /// when the hub refused the request.
+        /// </summary>
+        private async Task<string> postChecked(string url, byte[] content, string name)
+        {
+            var response = await postAsyncWithRetry(url, content).ConfigureAwait(false);
+            var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+
+            var responseLen = responseBytes.Length;
+            var skLen = serverKey.Length;
+            if (response.StatusCode != HttpStatusCode.OK || responseLen < skLen)
+            {
+                Console.WriteLine(string.Format("Failed {0} : {1}", name, response.StatusCode));
+                return null;
+            }
+
+            // consume server key
+            var success = true;
+            for (var i = 0; success && i < skLen; ++i)
+                success = responseBytes[i] == serverKey[i];
+
+            if (!success)
+            {
+                Console.WriteLine("Failed " + name);
+                return null;
+            }
+
+            return Encoding.UTF8.GetString(responseBytes, skLen, responseLen - skLen);
+        }
+
+        public async Task<bool> AddDynamicFlag(string key, string flag)
+        {
+            try
+            {
+                var url = string.Format("ADMIN/FLAG/ADD?SID={0}&KEY={1}&FLAG={2}",
+                                        sid, key, flag);
+                return await postChecked(url, clientKey, "ADD DYNAMIC FLAG").ConfigureAwait(false) != null;
+            }
+            catch (Exception ex)
+            {
+                vStripsComms.ReportException(ex, "EXCEPTION : <> : AddDynamicFlag");
+                return false;
+            }
+        }
+
+        public async Task<bool> DeleteDynamicFlag(string key, string flag)
+        {
+            try
+            {
+                var url = string.Format("ADMIN/FLAG/DELETE?SID={0}&KEY={1}&FLAG={2}",
+                                        sid, key, flag);
+                return await postChecked(url, clientKey, "DELETE DYNAMIC FLAG").ConfigureAwait(false) != null;
+            }
+            catch (Exception ex)
+            {
+                vStripsComms.ReportException(ex, "EXCEPTION : <> : DeleteDynamicFlag");
+                return false;
+            }
+        }
+
+        public async Task<bool> RequestDynamicFlags()
+        {
+            try
+            {
+                var url = string.Format("FLAGS?SID={0}", sid);
+                var flags = await postChecked(url, clientKey, "REQUEST DYNAMIC FLAGS").ConfigureAwait(false);
+                if (flags == null)
+                    return false;
+
+                AllControlFlags = flags;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                vStripsComms.ReportException(ex, "EXCEPTION : <> : RequestDynamicFlags");
+                return false;
+            }
+        }
+
+        public async Task<bool> SendTraceData(string traceId, string traceData)
+        {
+            try
+            {
+                var traceBytes = Encoding.UTF8.GetBytes(traceData);
+                var data = new byte[clientKey.Length + traceBytes.Length];
+                clientKey.CopyTo(data, 0);
+                traceBytes.CopyTo(data, clientKey.Length);
+
+                var url = string.Format("TRACE?SID={0}&TRACE={1}", sid, traceId);
+                return await postChecked(url, data, "SEND TRACE DATA").ConfigureAwait(false) != null;
+            }
+            catch (Exception ex)
+            {
+                vStripsComms.ReportException(ex, "EXCEPTION : <> : SendTraceData");
+                return false;
+            }
+        }
+
+        public async Task<bool> RequestTraceFilenames()
+        {
+            try
+            {
+                var url = string.Format("TRACE/FILES?SID={0}", sid);
+                var names = await postChecked(url, clientKey, "REQUEST TRACE FILENAMES").ConfigureAwait(false);
+                if (names == null)
+                    return false;
+
+                TraceFilenames = names.Length > 0 ? names.Split(',').ToList() : new List<string>();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                vStripsComms.ReportException(ex, "EXCEPTION : <> : RequestTraceFilenames");
+                return false;
+            }
+        }
+
+        public async Task<bool> ObserveTraceData(string userId)
+        {
+            try
+            {
+                var url = string.Format("TRACE/OBSERVE?SID={0}&USER={1}", sid, userId);
+                return await postChecked(url, clientKey, "OBSERVE TRACE DATA").ConfigureAwait(false) != null;
+            }
+            catch (Exception ex)
+            {
+                vStripsComms.ReportException(ex, "EXCEPTION : <> : ObserveTraceData");
+                return false;
+            }
+        }
+
+        public async Task<bool> AddTraceDataComment(string traceId, string comment)
+        {
+            try
+            {
+                var url = string.Format("TRACE/COMMENT?SID={0}&TRACE={1}&COMMENT={2}",
+                                        sid, traceId, comment);
+                return await postChecked(url, clientKey, "ADD TRACE DATA COMMENT").ConfigureAwait(false) != null;
+            }
+            catch (Exception ex)
+            {
+                vStripsComms.ReportException(ex, "EXCEPTION : <> : AddTraceDataComment");
+                return false;
+            }
+        }
+
         private void processMessages(string rawMessage)
         {
             if (!string.IsNullOrEmpty(rawMessage))
