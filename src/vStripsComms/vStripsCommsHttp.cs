@@ -176,8 +176,11 @@ namespace vStripsComms
             else serverType = (ConnectionType == TypeOfConnection.Live) ? "2" : "3";
 
             // Seat state from an earlier session is discarded before the state machine is rebuilt.
-            _allSeats.Clear();
-            _serverSeats.Clear();
+            lock (_vStripSeatsLock)
+            {
+                _allSeats.Clear();
+                _serverSeats.Clear();
+            }
 
             initialiseStateMachine();
 
