@@ -115,6 +115,9 @@ namespace vStripsComms
                     catch (Exception ex)
                     {
                         exc = ex;
+                        // The last try's failure goes to the caller, which reports it.
+                        if (retryCount == 2)
+                            throw;
                     }
 
                     if (exc != null)
@@ -960,8 +963,9 @@ namespace vStripsComms
 
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
+                vStripsComms.ReportException(ex, "EXCEPTION : <> : SendAuth1");
                 return false;
             }
         }
