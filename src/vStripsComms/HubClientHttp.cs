@@ -94,6 +94,14 @@ namespace vStripsComms
             return true;
         }
 
+        /// <summary>
+        /// Percent-encodes a value for the query; a null value is sent empty.
+        /// </summary>
+        private static string escape(string value)
+        {
+            return Uri.EscapeDataString(value ?? "");
+        }
+
         async Task<HttpResponseMessage> postAsyncWithRetry(string url, byte[] content)
         {
             HttpResponseMessage result;
@@ -283,7 +291,7 @@ namespace vStripsComms
             try
             {
                 var url = string.Format("ADMIN/USER/GROUP?SID={0}&USERS={1}&GROUP={2}",
-                                        sid, string.Join(",", userIds), newGroup);
+                                        sid, string.Join(",", userIds.Select(escape)), escape(newGroup));
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -360,7 +368,7 @@ namespace vStripsComms
             try
             {
                 var url = string.Format("ADMIN/USER/FLAG/ADD?SID={0}&USERS={1}&FLAG={2}",
-                                        sid, string.Join(",", userIds), flag);
+                                        sid, string.Join(",", userIds.Select(escape)), escape(flag));
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -399,7 +407,7 @@ namespace vStripsComms
             try
             {
                 var url = string.Format("ADMIN/USER/FLAG/REMOVE?SID={0}&USERS={1}&FLAG={2}",
-                                        sid, string.Join(",", userIds), flag);
+                                        sid, string.Join(",", userIds.Select(escape)), escape(flag));
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -438,7 +446,7 @@ namespace vStripsComms
             try
             {
                 var url = string.Format("ADMIN/USER/NAME/{0}?SID={1}&USER={2}&NAME={3}",
-                                        function, sid, userId, name);
+                                        function, sid, escape(userId), escape(name));
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -491,7 +499,7 @@ namespace vStripsComms
             try
             {
                 var url = string.Format("ADMIN/USER/REMOVE?SID={0}&USER={1}",
-                                        sid, userId);
+                                        sid, escape(userId));
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -530,7 +538,7 @@ namespace vStripsComms
             try
             {
                 var url = string.Format("ADMIN/USER/REMOVE?SID={0}&USERS={1}",
-                                        sid, string.Join(",", userIds));
+                                        sid, string.Join(",", userIds.Select(escape)));
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -569,7 +577,7 @@ namespace vStripsComms
             try
             {
                 var url = string.Format("ADMIN/USER/CONSOLIDATE?SID={0}&USERS={1}",
-                                        sid, string.Join("-", users));
+                                        sid, string.Join("-", users.Select(escape)));
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -608,7 +616,7 @@ namespace vStripsComms
             try
             {
                 var url = string.Format("ADMIN/USER/UNCONSOLIDATE?SID={0}&USER={1}",
-                                        sid, userId);
+                                        sid, escape(userId));
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -646,7 +654,7 @@ namespace vStripsComms
             try
             {
                 var url = string.Format("ADMIN/FILE/DELETE?SID={0}&FILE={1}",
-                                        sid, name);
+                                        sid, escape(name));
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -687,7 +695,7 @@ namespace vStripsComms
                 data.CopyTo(newData, clientKey.Length);
 
                 var url = string.Format("ADMIN/FILE/ADD?SID={0}&FILE={1}&IPATH={2}&RPATH={3}",
-                                        sid, name, installPath, remotePath);
+                                        sid, escape(name), escape(installPath), escape(remotePath));
                 var response = await postAsyncWithRetry(url, newData).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -728,7 +736,7 @@ namespace vStripsComms
                 data.CopyTo(newData, clientKey.Length);
 
                 var url = string.Format("ADMIN/FILE/MODIFY?SID={0}&FILE={1}",
-                                        sid, name);
+                                        sid, escape(name));
                 var response = await postAsyncWithRetry(url, newData).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -769,7 +777,7 @@ namespace vStripsComms
                 data.CopyTo(newData, clientKey.Length);
 
                 var url = string.Format("ADMIN/FILE/REINSTATE?SID={0}&FILE={1}&IPATH={2}&RPATH={3}",
-                                        sid, name, installPath, remotePath);
+                                        sid, escape(name), escape(installPath), escape(remotePath));
                 var response = await postAsyncWithRetry(url, newData).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -805,7 +813,7 @@ namespace vStripsComms
             try
             {
                 var url = string.Format("ADMIN/USER/UAC?SID={0}&USER={1}&UAC={2}",
-                                        sid, uid, permission);
+                                        sid, escape(uid), escape(permission));
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -1008,7 +1016,7 @@ namespace vStripsComms
         {
             try
             {
-                var url = string.Format("LOGON?SID={0}&UID={1}&VERSION={2}", sid, uid, vStripsComms.ThisVersion);
+                var url = string.Format("LOGON?SID={0}&UID={1}&VERSION={2}", sid, escape(uid), escape(vStripsComms.ThisVersion));
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -1048,7 +1056,7 @@ namespace vStripsComms
         {
             try
             {
-                var url = string.Format("JOIN?SID={0}&Callsign={1}", sid, vStripsComms.LoginName);
+                var url = string.Format("JOIN?SID={0}&Callsign={1}", sid, escape(vStripsComms.LoginName));
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -1098,7 +1106,7 @@ namespace vStripsComms
         {
             try
             {
-                var url = string.Format("FILE?SID={0}&FILE={1}", sid, name);
+                var url = string.Format("FILE?SID={0}&FILE={1}", sid, escape(name));
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -1160,7 +1168,7 @@ namespace vStripsComms
 
             try
             {
-                var url = string.Format("FILES?SID={0}&FILES={1}", sid, string.Join("!", names));
+                var url = string.Format("FILES?SID={0}&FILES={1}", sid, string.Join("!", names.Select(escape)));
                 var response = await postAsyncWithRetry(url, clientKey).ConfigureAwait(false);
                 var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
@@ -1236,7 +1244,7 @@ namespace vStripsComms
             try
             {
                 var url = string.Format("ADMIN/FLAG/ADD?SID={0}&KEY={1}&FLAG={2}",
-                                        sid, key, flag);
+                                        sid, escape(key), escape(flag));
                 return await postChecked(url, clientKey, "ADD DYNAMIC FLAG").ConfigureAwait(false) != null;
             }
             catch (Exception ex)
@@ -1251,7 +1259,7 @@ namespace vStripsComms
             try
             {
                 var url = string.Format("ADMIN/FLAG/DELETE?SID={0}&KEY={1}&FLAG={2}",
-                                        sid, key, flag);
+                                        sid, escape(key), escape(flag));
                 return await postChecked(url, clientKey, "DELETE DYNAMIC FLAG").ConfigureAwait(false) != null;
             }
             catch (Exception ex)
@@ -1289,7 +1297,7 @@ namespace vStripsComms
                 clientKey.CopyTo(data, 0);
                 traceBytes.CopyTo(data, clientKey.Length);
 
-                var url = string.Format("TRACE?SID={0}&TRACE={1}", sid, traceId);
+                var url = string.Format("TRACE?SID={0}&TRACE={1}", sid, escape(traceId));
                 return await postChecked(url, data, "SEND TRACE DATA").ConfigureAwait(false) != null;
             }
             catch (Exception ex)
@@ -1322,7 +1330,7 @@ namespace vStripsComms
         {
             try
             {
-                var url = string.Format("TRACE/OBSERVE?SID={0}&USER={1}", sid, userId);
+                var url = string.Format("TRACE/OBSERVE?SID={0}&USER={1}", sid, escape(userId));
                 return await postChecked(url, clientKey, "OBSERVE TRACE DATA").ConfigureAwait(false) != null;
             }
             catch (Exception ex)
@@ -1337,7 +1345,7 @@ namespace vStripsComms
             try
             {
                 var url = string.Format("TRACE/COMMENT?SID={0}&TRACE={1}&COMMENT={2}",
-                                        sid, traceId, comment);
+                                        sid, escape(traceId), escape(comment));
                 return await postChecked(url, clientKey, "ADD TRACE DATA COMMENT").ConfigureAwait(false) != null;
             }
             catch (Exception ex)

@@ -100,7 +100,7 @@ namespace HubStub
             byte[] reply;
             lock (hubs)
             {
-                (status, reply) = handle(context.Request.Url.AbsolutePath, context.Request.QueryString, body.ToArray());
+                (status, reply) = handle(context.Request.Url.AbsolutePath, context.Request.QueryString, context.Request.RawUrl, body.ToArray());
             }
             context.Response.StatusCode = status;
             context.Response.ContentLength64 = reply.Length;
@@ -108,7 +108,7 @@ namespace HubStub
             context.Response.Close();
         }
 
-        private (int, byte[]) handle(string requestPath, NameValueCollection query, byte[] body)
+        private (int, byte[]) handle(string requestPath, NameValueCollection query, string rawUrl, byte[] body)
         {
             var empty = new byte[0];
             var parts = requestPath.Trim('/').Split('/', 2);
@@ -177,7 +177,9 @@ namespace HubStub
                 case "FILES":
                     var batch = new MemoryStream();
                     batch.Write(session.ServerKey);
-                    foreach (var name in (query["FILES"] ?? "").Split('!'))
+                    // The names are split before they are decoded, so a name may hold the '!'.
+                    var files = rawUrl.Split('?', 2).Last().Split('&').FirstOrDefault(p => p.StartsWith("FILES=")) ?? "FILES=";
+                    foreach (var name in files.Substring(6).Split('!').Select(Uri.UnescapeDataString))
                     {
                         var data = hub.Files.TryGetValue(name, out var f) && !f.Deleted ? f.Data : empty;
                         batch.Write(BitConverter.GetBytes(data.Length));
