@@ -56,7 +56,6 @@ namespace vStripsComms
             vStripsComms.DoPoll();
         }
 
-        private HttpClient _guardClient;
         private HttpClient _client;
 
         private HttpClient client
@@ -69,11 +68,9 @@ namespace vStripsComms
                     {
                         Timeout = TimeSpan.FromSeconds(20)
                     };
-
-                    _guardClient = _client;
                 }
 
-                return _guardClient;
+                return _client;
             }
             set
             {
