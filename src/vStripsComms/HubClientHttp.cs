@@ -101,49 +101,25 @@ namespace vStripsComms
 
         async Task<HttpResponseMessage> postAsyncWithRetry(string url, byte[] content)
         {
-            HttpResponseMessage result;
-
-            
+            // Retry
+            int retryCount = 0;
+            while (retryCount < 3)
             {
-                // Retry
-                Exception exc = null;
-                int retryCount = 0;
-                while (retryCount < 3)
+                try
                 {
-                    exc = null;
-
-                    try
-                    {
-                        result = await client.PostAsync(host + "/" + serverId + "/" + url, new ByteArrayContent(content)).ConfigureAwait(false);
-                        return result;
-                    }
-                    catch (Exception ex)
-                    {
-                        exc = ex;
-                        // The last try's failure goes to the caller, which reports it.
-                        if (retryCount == 2)
-                            throw;
-                    }
-
-                    if (exc != null)
-                    {
-                        exc = exc.InnerException;
-                        while (exc != null)
-                        {
-                            exc = exc.InnerException;
-                        }
-                    }
-
-
-
-                    retryCount++;
+                    return await client.PostAsync(host + "/" + serverId + "/" + url, new ByteArrayContent(content)).ConfigureAwait(false);
+                }
+                catch (Exception)
+                {
+                    // The last try's failure goes to the caller, which reports it.
+                    if (retryCount == 2)
+                        throw;
                 }
 
-
-                result = null;
+                retryCount++;
             }
 
-            return result;
+            return null;
         }
 
         public async Task<bool> SendPoll()
