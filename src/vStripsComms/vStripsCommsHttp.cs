@@ -29,7 +29,7 @@ namespace vStripsComms
         private StateMachine.StateMachine myMachine = new StateMachine.StateMachine();
 
         private object pollLock = new object();
-        private bool pollInPogress;
+        private bool pollInProgress;
 
         private HubClientHttp client;
 
@@ -1057,19 +1057,19 @@ namespace vStripsComms
             {
                 // Only one poll may be in flight. A ReadyToPoll that arrives while a poll is
                 // running does nothing, and no Failed trigger is raised for it.
-                doPoll = !pollInPogress;
+                doPoll = !pollInProgress;
                 if (doPoll)
-                    pollInPogress = true;
+                    pollInProgress = true;
             }
 
             trigger t = trigger.Failed;
             if (doPoll)
             {
-                Task<bool> tcp = this.client.SendPoll();
+                Task<bool> pollTask = this.client.SendPoll();
                 // The poll task is waited on synchronously instead of awaited, so the thread that
                 // raised ReadyToPoll stays blocked until the poll returns.
-                tcp.Wait();
-                if (tcp.Result)
+                pollTask.Wait();
+                if (pollTask.Result)
                     t = trigger.PassedPoll;
 
                 if (t == trigger.Failed) { CommsDebug?.Invoke(TraceLevel.Warning, "Server " + this.serverType + " : FAILED", null); }
@@ -1079,7 +1079,7 @@ namespace vStripsComms
                 // result, so a poll triggered from inside that transition is skipped.
                 lock (pollLock)
                 {
-                    pollInPogress = false;
+                    pollInProgress = false;
                 }
             }
         }
@@ -1663,13 +1663,13 @@ namespace vStripsComms
                         bool after = false;
                         // Login name = Cap_12, extract the seat
                         string seat = string.Empty;
-                        string ll = this.LoginName;
-                        if (!string.IsNullOrEmpty(ll))
+                        string loginName = this.LoginName;
+                        if (!string.IsNullOrEmpty(loginName))
                         {
                             // The seat is the text after the first '_' in the login name, so
                             // "Cap_12" gives "12". With no '_' IndexOf returns -1 and the whole
                             // login name is used as the seat.
-                            seat = ll.Substring(ll.IndexOf('_') + 1);
+                            seat = loginName.Substring(loginName.IndexOf('_') + 1);
                         }
                         // The first entry equal to this user's own seat is skipped so it is not
                         // listed as another connected seat. Once it has been seen, 'after' lets
